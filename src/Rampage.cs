@@ -6,15 +6,14 @@ using MiniRpcLib.Action;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using RoR2;
-using RoR2.Networking;
 using RoR2.Projectile;
-using RoR2.UI;
+using CharacterAI = RoR2.CharacterAI;
+using R2API.Utils;
 using System.Collections.ObjectModel;
 
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
 using UnityEngine.Networking;
 
 namespace Rampage
