@@ -359,7 +359,7 @@ namespace Rampage
 
         private static void SummonBeetles(NetworkUser user, int amount)
         {
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < amount; i++)
             {
                 if (NetworkServer.active)
                 {
