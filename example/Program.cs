@@ -20,7 +20,7 @@ for (string line; (line = Console.ReadLine()) != null;)
     var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     if (words.Length == 0) continue;
     double seconds = 0;
-    World.Play();
+    World.Play(); // the game catches up on the time spent waiting for the command
     switch (words[0])
     {
         case "kill" when world.player.master.GetBody():

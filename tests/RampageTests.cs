@@ -25,8 +25,10 @@ public class RampageTests
 
     static CharacterBody Player => world.player.master.GetBody();
 
+    // A frame first, as the start runs one before each command, takes the tick that is due.
     static void Kill(int count = 1, CharacterBody killer = null)
     {
+        World.Play();
         World.Kill(killer ?? Player, count);
         World.Play();
     }
