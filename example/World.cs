@@ -62,10 +62,11 @@ public class World
         } while (last < seconds);
     }
 
+    public static TextMeshProUGUI[] HudTexts() => RoR2Application.instance.mainCanvas.transform.Cast<Transform>()
+        .Select(child => child.GetComponent<TextMeshProUGUI>()).Where(text => text).ToArray();
+
     /// <summary>The texts on the main canvas, without their style tags.</summary>
-    public static string[] Hud() => RoR2Application.instance.mainCanvas.transform.Cast<Transform>()
-        .Select(child => child.GetComponent<TextMeshProUGUI>()).Where(text => text)
-        .Select(text => Plain(text.text)).ToArray();
+    public static string[] Hud() => HudTexts().Select(text => Plain(text.text)).ToArray();
 
     public static string Plain(string text) => Regex.Replace(text, "<[^>]*>", "").Trim();
 }

@@ -6,7 +6,6 @@ using MiniRpcLib;
 using RoR2;
 using RoR2.CharacterAI;
 using RoR2.Projectile;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -174,7 +173,7 @@ public class RampageTests
     {
         EndStreak();
         Kill();
-        var texts = RoR2Application.instance.mainCanvas.transform.Cast<Transform>().Select(t => t.GetComponent<TextMeshProUGUI>()).ToArray();
+        var texts = World.HudTexts();
         Assert.Equal(new[] { (288f, 842.4f, 24f), (326.4f, 810f, 12f) },
             texts.Select(t => (t.transform.position.x, t.transform.position.y, t.fontSize)));
         Assert.All(texts, t => Assert.Equal((200f, 200f), (t.GetComponent<RectTransform>().sizeDelta.x, t.GetComponent<RectTransform>().sizeDelta.y)));
