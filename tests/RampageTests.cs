@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using MiniRpcLib;
 using RoR2;
 using RoR2.CharacterAI;
@@ -54,12 +55,31 @@ public class RampageTests
     }
 
     [Fact]
-    public void AwakeReadsTheTimerFromTheConfigAndPreparesTheProjectiles()
+    public void AwakeReadsTheTimerPreparesTheProjectilesAndInstallsTheIlHooks()
     {
         Assert.Equal(2, Rampage.Rampage.resetTimerConfig.Value);
         Assert.Equal(100f, Rampage.Rampage.LightningProj.GetComponent<ProjectileSimple>().velocity);
         Assert.False(Rampage.Rampage.FireProj.GetComponent<Rigidbody>().useGravity);
         Assert.NotNull(Rampage.Rampage.SendDataToServer);
+        foreach (var hook in new[] { "RecalculateStats", "HandleConstructTurret" })
+            Assert.NotNull(typeof(IL.RoR2.CharacterBody).GetField(hook, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+    }
+
+    [Fact]
+    public void TheGamesConsoleRedirectIsSkipped()
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            RoR2Application.UnitySystemConsoleRedirector.Redirect();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Equal("", output.ToString());
     }
 
     [Fact]
