@@ -127,7 +127,7 @@ namespace Rampage
             {
                 orig(self, damageReport);
                 CheckBody();
-                if (self.GetUserName().Equals(currBody.GetUserName()))
+                if (currBody != null && self.GetUserName().Equals(currBody.GetUserName()))
                 {
                     rampageTracker.PlusOne();
                     
@@ -136,7 +136,7 @@ namespace Rampage
                 {
                     foreach (NetworkUser user in NetworkUser.readOnlyInstancesList)
                     {
-                        if (self.GetUserName().Equals(user.master.GetBody().GetUserName()))
+                        if (self.GetUserName().Equals(user.master.GetBody()?.GetUserName()))
                         {
                             SendDataToClient.Invoke(1, user);
                             return;
@@ -144,7 +144,7 @@ namespace Rampage
                         else if (self.GetUserName().Equals("Engineer Turret"))
                         {
                             
-                            if (self.master.gameObject.GetComponent<CharacterAI.AIOwnership>().ownerMaster.GetBody().GetUserName().Equals(user.master.GetBody().GetUserName()))
+                            if (self.master.gameObject.GetComponent<CharacterAI.AIOwnership>().ownerMaster.GetBody()?.GetUserName().Equals(user.master.GetBody()?.GetUserName()) == true)
                             {
                                 SendDataToClient.Invoke(1, user);
                                 return;

@@ -113,6 +113,18 @@ public class RampageTests
         Kill(killer: world.monsters[0].GetBody());
         Assert.Equal("RAMPAGE : 1", World.Hud()[0]);
         Assert.Equal(sent + 2, MiniRpc.SentElsewhere.Count);
+
+        // The local player is dead, then no body of theirs has been found yet: the credit still goes.
+        UnityEngine.Object.Destroy(world.player.master.GetBodyObject());
+        ownership.ownerMaster = world.friend.master;
+        foreach (var killer in new[] { world.friend.master.GetBody(), turret.GetBody(), null })
+        {
+            if (killer == null) Rampage.Rampage.currBody = null;
+            Kill(killer: killer ?? world.friend.master.GetBody());
+            Assert.Equal((world.friend, (object)1), MiniRpc.SentElsewhere.Last());
+        }
+        Assert.Equal(sent + 5, MiniRpc.SentElsewhere.Count);
+        world.Respawn();
     }
 
     [Fact]
