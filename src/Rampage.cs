@@ -268,7 +268,8 @@ namespace Rampage
 
         private static void CheckBody()
         {
-            if (CameraRigController.readOnlyInstancesList.FirstOrDefault() != null && PlayerCharacterMasterController.instances != null)
+            CameraRigController rig = CameraRigController.readOnlyInstancesList.FirstOrDefault();
+            if (rig != null && rig.viewer != null && rig.viewer.masterController != null && rig.viewer.masterController.master != null && PlayerCharacterMasterController.instances != null)
             {
                 if ((PlayerCharacterMasterController.instances.Count >= 1 && currBody == null) || (currBody != null && currBody != CameraRigController.readOnlyInstancesList.FirstOrDefault().viewer.masterController.master.GetBody()))
                 {

@@ -66,9 +66,11 @@ namespace Rampage
                 // kills gives 45 / 20 = 2, so damage is 0.4 and speed is 0.2.
                 incDamage = (float)(rampageCounter / 20) * 0.2f;
                 incMoveSpeed = (float)(rampageCounter / 20) * 0.1f;
-                // Stats are recalculated so the new bonuses apply at once. This assumes at least
-                // one camera rig exists, because First() throws on an empty list.
-                if (RoR2.CameraRigController.readOnlyInstancesList.First().viewer.masterController.master.GetBody() != null)
+                // Stats are recalculated so the new bonuses apply at once, when the camera rig's
+                // viewer has a body.
+                RoR2.CameraRigController rig = RoR2.CameraRigController.readOnlyInstancesList.FirstOrDefault();
+                if (rig != null && rig.viewer != null && rig.viewer.masterController != null &&
+                    rig.viewer.masterController.master != null && rig.viewer.masterController.master.GetBody() != null)
                 {
                     RoR2.CameraRigController.readOnlyInstancesList.First().viewer.masterController.master.GetBody()
                         .RecalculateStats();
@@ -113,8 +115,9 @@ namespace Rampage
                             oldTier = 0;
                             incDamage = 0f;
                             incMoveSpeed = 0f;
-                            if (RoR2.CameraRigController.readOnlyInstancesList.First().viewer.masterController.master
-                                .GetBody() != null)
+                            RoR2.CameraRigController rig = RoR2.CameraRigController.readOnlyInstancesList.FirstOrDefault();
+                            if (rig != null && rig.viewer != null && rig.viewer.masterController != null &&
+                                rig.viewer.masterController.master != null && rig.viewer.masterController.master.GetBody() != null)
                             {
                                 RoR2.CameraRigController.readOnlyInstancesList.First().viewer.masterController.master
                                     .GetBody().RecalculateStats();

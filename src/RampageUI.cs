@@ -30,14 +30,14 @@ namespace Rampage
         }
 
         /// <summary>
-        /// Removes this component once the viewer has no body, which in turn removes the text
-        /// through OnDestroy. FirstOrDefault returns null on an empty list, and the member access
-        /// after it would then throw.
+        /// Removes this component once there is no camera rig, or its viewer has no master or no
+        /// body, which in turn removes the text through OnDestroy.
         /// </summary>
         private void Update()
         {
-            if (CameraRigController.readOnlyInstancesList.FirstOrDefault().viewer.masterController.master.GetBody() ==
-                null)
+            CameraRigController rig = CameraRigController.readOnlyInstancesList.FirstOrDefault();
+            if (rig == null || rig.viewer == null || rig.viewer.masterController == null ||
+                rig.viewer.masterController.master == null || rig.viewer.masterController.master.GetBody() == null)
             {
                 Destroy(this);
                 return;

@@ -223,6 +223,27 @@ public class RampageTests
         Assert.Empty(World.Hud());
         Kill();
         Assert.Equal("RAMPAGE : 2", World.Hud()[0]);
+
+        // No camera rig, as in a scene change: the texts go, a credit still counts and the streak still ends.
+        // Then a rig with no viewer yet: a kill still counts.
+        UnityEngine.Object.Destroy(CameraRigController.readOnlyInstancesList.Single().gameObject);
+        try
+        {
+            World.Play();
+            Assert.Empty(World.Hud());
+            Rampage.Rampage.SendDataToClient.Invoke(1, world.player);
+            World.Play();
+            Assert.Equal("RAMPAGE : 3", World.Hud()[0]);
+            World.Play(3);
+            new GameObject("CameraRig").AddComponent<CameraRigController>();
+            Kill();
+        }
+        finally
+        {
+            (CameraRigController.readOnlyInstancesList.FirstOrDefault() ?? new GameObject("CameraRig").AddComponent<CameraRigController>()).viewer = world.player;
+        }
+        World.Play();
+        Assert.Equal("RAMPAGE : 1", World.Hud()[0]);
     }
 
     [Fact]
