@@ -117,13 +117,11 @@ public class RampageTests
         // The local player is dead, then no body of theirs has been found yet: the credit still goes.
         UnityEngine.Object.Destroy(world.player.master.GetBodyObject());
         ownership.ownerMaster = world.friend.master;
-        foreach (var killer in new[] { world.friend.master.GetBody(), turret.GetBody(), null })
-        {
-            if (killer == null) Rampage.Rampage.currBody = null;
-            Kill(killer: killer ?? world.friend.master.GetBody());
-            Assert.Equal((world.friend, (object)1), MiniRpc.SentElsewhere.Last());
-        }
-        Assert.Equal(sent + 5, MiniRpc.SentElsewhere.Count);
+        Kill(killer: world.friend.master.GetBody());
+        Kill(killer: turret.GetBody());
+        Rampage.Rampage.currBody = null;
+        Kill(killer: world.friend.master.GetBody());
+        Assert.Equal(Enumerable.Repeat((world.friend, (object)1), 3), MiniRpc.SentElsewhere.Skip(sent + 2));
         world.Respawn();
     }
 
