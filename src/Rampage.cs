@@ -345,14 +345,14 @@ namespace Rampage
             {
                 for (int i = 0; i < amount + 1; i++)
                 {
-                    Vector2 vector = UnityEngine.Random.insideUnitCircle.normalized * 3f;
-                    Vector3 spawnPosition = user.master.GetBodyObject().transform.position + new Vector3(vector.x, 0f, vector.y);
-                    GameObject gameObject = Reflection.InvokeMethod<CharacterMaster>(user.master.GetBodyObject().GetComponent<EquipmentSlot>(), "SummonMaster", new object[]
+                    Vector2 offset = UnityEngine.Random.insideUnitCircle.normalized * 3f;
+                    Vector3 spawnPosition = user.master.GetBodyObject().transform.position + new Vector3(offset.x, 0f, offset.y);
+                    GameObject drone = Reflection.InvokeMethod<CharacterMaster>(user.master.GetBodyObject().GetComponent<EquipmentSlot>(), "SummonMaster", new object[]
                     {
                                     Resources.Load<GameObject>("Prefabs/CharacterMasters/DroneBackupMaster"),
                                     spawnPosition
                     }).gameObject;
-                    MasterSuicideOnTimer masterSuicideOnTimer = gameObject.AddComponent<MasterSuicideOnTimer>();
+                    MasterSuicideOnTimer masterSuicideOnTimer = drone.AddComponent<MasterSuicideOnTimer>();
                     masterSuicideOnTimer.lifeTimer = 25f + UnityEngine.Random.Range(0f, 3f);
                 }
             }
@@ -364,44 +364,39 @@ namespace Rampage
             {
                 if (NetworkServer.active)
                 {
-                    GameObject gameObject = DirectorCore.instance.TrySpawnObject((SpawnCard)Resources.Load("SpawnCards/CharacterSpawnCards/cscBeetleGuardAlly"), new DirectorPlacementRule
+                    GameObject beetle = DirectorCore.instance.TrySpawnObject((SpawnCard)Resources.Load("SpawnCards/CharacterSpawnCards/cscBeetleGuardAlly"), new DirectorPlacementRule
                     {
                         placementMode = DirectorPlacementRule.PlacementMode.Approximate,
                         minDistance = 3f,
                         maxDistance = 40f,
                         spawnOnTarget = user.master.GetBody().transform
                     }, RoR2Application.rng);
-                    bool flag = gameObject;
-                    if (flag)
+                    if (beetle)
                     {
-                        CharacterMaster component = gameObject.GetComponent<CharacterMaster>();
-                        CharacterAI.AIOwnership component2 = gameObject.GetComponent<CharacterAI.AIOwnership>();
-                        CharacterAI.BaseAI component3 = gameObject.GetComponent<CharacterAI.BaseAI>();
-                        MasterSuicideOnTimer masterSuicideOnTimer = gameObject.AddComponent<MasterSuicideOnTimer>();
+                        CharacterMaster beetleMaster = beetle.GetComponent<CharacterMaster>();
+                        CharacterAI.AIOwnership aiOwnership = beetle.GetComponent<CharacterAI.AIOwnership>();
+                        CharacterAI.BaseAI baseAI = beetle.GetComponent<CharacterAI.BaseAI>();
+                        MasterSuicideOnTimer masterSuicideOnTimer = beetle.AddComponent<MasterSuicideOnTimer>();
                         masterSuicideOnTimer.lifeTimer = 30f;
-                        bool flag2 = component;
-                        if (flag2)
+                        if (beetleMaster)
                         {
-                            component.teamIndex = TeamComponent.GetObjectTeam(user.master.GetBodyObject().gameObject);
-                            component.inventory.GiveItem(ItemIndex.BoostDamage, 30);
-                            component.inventory.GiveItem(ItemIndex.BoostHp, 10);
-                            GameObject bodyObject = component.GetBodyObject();
-                            bool flag3 = bodyObject;
-                            if (flag3)
+                            beetleMaster.teamIndex = TeamComponent.GetObjectTeam(user.master.GetBodyObject().gameObject);
+                            beetleMaster.inventory.GiveItem(ItemIndex.BoostDamage, 30);
+                            beetleMaster.inventory.GiveItem(ItemIndex.BoostHp, 10);
+                            GameObject bodyObject = beetleMaster.GetBodyObject();
+                            if (bodyObject)
                             {
                                 Deployable deployable = bodyObject.GetComponent<Deployable>();
                                 user.master.AddDeployable(deployable, DeployableSlot.BeetleGuardAlly);
                             }
                         }
-                        bool flag4 = component2;
-                        if (flag4)
+                        if (aiOwnership)
                         {
-                            component2.ownerMaster = user.master;
+                            aiOwnership.ownerMaster = user.master;
                         }
-                        bool flag5 = component3;
-                        if (flag5)
+                        if (baseAI)
                         {
-                            component3.leader.gameObject = user.master.GetBodyObject().gameObject;
+                            baseAI.leader.gameObject = user.master.GetBodyObject().gameObject;
                         }
                     }
                 }
