@@ -51,13 +51,13 @@ namespace Rampage
         //misc
         public static CharacterBody currBody;
         private static RampageTracker rampageTracker;
-        private static CharacterMaster Cmaster;
+        private static CharacterMaster turretOwner;
         private static CharacterBody thisCB;
         private static float num31;
-        private static float num32;
+        private static float moveSpeedValue;
         private static float num35;
         private static float num35a;
-        private static float num36;
+        private static float damageValue;
 
         //server
         public static IRpcAction<int> SendDataToClient { get; set;}
@@ -87,15 +87,15 @@ namespace Rampage
 
         private static void InitNetworking()
         {
-            MiniRpcInstance Rampage = MiniRpc.CreateInstance(ModGuid);
+            MiniRpcInstance miniRpc = MiniRpc.CreateInstance(ModGuid);
             //Client action
-            SendDataToClient = Rampage.RegisterAction(Target.Client, (NetworkUser user, int id) =>
+            SendDataToClient = miniRpc.RegisterAction(Target.Client, (NetworkUser user, int id) =>
             {
                 CheckBody();
                 rampageTracker.PlusOne();
             });
             //Server action
-            SendDataToServer = Rampage.RegisterAction(Target.Server, (NetworkUser user, int id) =>
+            SendDataToServer = miniRpc.RegisterAction(Target.Server, (NetworkUser user, int id) =>
             {
                 Debug.Log($"[Rampage] {user.userName} wants server-needed tier. id : {id}");
                 if (id == 45)
@@ -204,7 +204,7 @@ namespace Rampage
             {
                 ILCursor c = new ILCursor(il);
                 c.GotoNext(x => x.MatchStloc(2));
-                c.EmitDelegate<Func<CharacterMaster, CharacterMaster>>((master) => { Cmaster = master; return master; });
+                c.EmitDelegate<Func<CharacterMaster, CharacterMaster>>((master) => { turretOwner = master; return master; });
                 c.GotoNext(x => x.MatchStloc(4));
                 c.EmitDelegate<Func<CharacterMaster, CharacterMaster>>((turret) =>
                 {
@@ -212,7 +212,7 @@ namespace Rampage
                     {
                         return turret;
                     }
-                    turret.gameObject.AddComponent<CharacterAI.AIOwnership>().ownerMaster = Cmaster;
+                    turret.gameObject.AddComponent<CharacterAI.AIOwnership>().ownerMaster = turretOwner;
                    
                     return turret;
                 });
@@ -231,7 +231,7 @@ namespace Rampage
                         s0 += rampageTracker.incMoveSpeed;
                        
                     }
-                    num32 = s0;
+                    moveSpeedValue = s0;
                     return s0;
                 });
                 c.Index += 15;
@@ -254,7 +254,7 @@ namespace Rampage
                     {
                         s2 += rampageTracker.incDamage;
                     }
-                    num36 = s2;
+                    damageValue = s2;
                     return s2;
                 });
                 c.Index += 1;
@@ -331,9 +331,9 @@ namespace Rampage
                 if (Vector3.SqrMagnitude(teamMembers[i].transform.position - currBody.transform.position) <= radius * radius)
                 {
                     Vector3 position = currBody.transform.position;
-                    Vector3 a = teamMembers[i].transform.position - position;
-                    Quaternion rotation = (a.magnitude != 0f) ? Util.QuaternionSafeLookRotation(a) : UnityEngine.Random.rotationUniform;
-                    ProjectileManager.instance.FireProjectile(ddBomb, teamMembers[i].transform.position, rotation, currBody.gameObject, currBody.damage * 40f, 100f, Util.CheckRoll(currBody.crit, currBody.master), DamageColorIndex.Item, null, a.magnitude * 60f);
+                    Vector3 direction = teamMembers[i].transform.position - position;
+                    Quaternion rotation = (direction.magnitude != 0f) ? Util.QuaternionSafeLookRotation(direction) : UnityEngine.Random.rotationUniform;
+                    ProjectileManager.instance.FireProjectile(ddBomb, teamMembers[i].transform.position, rotation, currBody.gameObject, currBody.damage * 40f, 100f, Util.CheckRoll(currBody.crit, currBody.master), DamageColorIndex.Item, null, direction.magnitude * 60f);
                 }
 
             }
