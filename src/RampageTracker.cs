@@ -58,14 +58,14 @@ namespace Rampage
 
         public void PlusOne()
         {
-            if (!(RoR2.Run.instance == null))
+            if (RoR2.Run.instance != null)
             {
                 rampageTimer = Rampage.resetTimerConfig.Value;
                 rampageCounter++;
                 // Integer division makes the bonus rise in steps of 20 kills. For example, 45
                 // kills gives 45 / 20 = 2, so damage is 0.4 and speed is 0.2.
-                incDamage = (float)(rampageCounter / 20) * 0.2f;
-                incMoveSpeed = (float)(rampageCounter / 20) * 0.1f;
+                incDamage = (rampageCounter / 20) * 0.2f;
+                incMoveSpeed = (rampageCounter / 20) * 0.1f;
                 // Stats are recalculated so the new bonuses apply at once, when the camera rig's
                 // viewer has a body.
                 RoR2.CameraRigController rig = RoR2.CameraRigController.readOnlyInstancesList.FirstOrDefault();
@@ -172,10 +172,10 @@ namespace Rampage
                     if (currentTier != oldTier)
                     {
                         UpdateMsg();
-                        int num = new System.Random().Next(5);
+                        int messageIndex = new System.Random().Next(5);
                         RoR2.Chat.SendBroadcastChat(new RoR2.Chat.SimpleChatMessage
                         {
-                            baseToken = messages[num]
+                            baseToken = messages[messageIndex]
                         });
                         oldTier = currentTier;
                         return true;
