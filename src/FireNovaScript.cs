@@ -11,7 +11,7 @@ namespace Rampage
     {
         private CameraRigController AllSeeingEye;
 
-        private Transform transforme;
+        private Transform bodyTransform;
 
         private Vector3 upVec;
 
@@ -59,7 +59,7 @@ namespace Rampage
                 
                 for (int i = 0; i < waveCount; i++)
                 {
-                    Invoke("WaveSpawnerArcing", (float)i / ratio + 1.5f * (float)i);
+                    Invoke("WaveSpawnerArcing", i / ratio + 1.5f * i);
                     
                 }
             }
@@ -67,7 +67,7 @@ namespace Rampage
             {
                 for (int i = 0; i < waveCount; i++)
                 {
-                    Invoke("WaveSpawner", (float)i / ratio);
+                    Invoke("WaveSpawner", i / ratio);
 
                 }
             }
@@ -77,12 +77,10 @@ namespace Rampage
         private void WaveSpawner()
         {
             ang = 1f;
-            float i = 0f;
             while (ang <= 360f)
             {
                 FireProjectiles(ang, projID);
                 ang += 24f;
-                i += 1f;
                
             }
         }
@@ -112,7 +110,7 @@ namespace Rampage
         private void FireProjectiles(float ang, int projID)
         {
             AllSeeingEye = CameraRigController.readOnlyInstancesList.First();
-            transforme = AllSeeingEye.viewer.masterController.master.GetBodyObject().transform;
+            bodyTransform = AllSeeingEye.viewer.masterController.master.GetBodyObject().transform;
             upVec = new Vector3(0f, 1.1f, 0f);
             angVec = Quaternion.Euler(0f, ang, 0f) * AllSeeingEye.transform.forward;
             
