@@ -266,6 +266,16 @@ namespace Rampage
             };
         }
 
+        /// <summary>
+        /// The body of the first camera rig's viewer, or null when there is no rig, viewer, master or body.
+        /// </summary>
+        internal static CharacterBody ViewerBody()
+        {
+            CameraRigController rig = CameraRigController.readOnlyInstancesList.FirstOrDefault();
+            return rig != null && rig.viewer != null && rig.viewer.masterController != null && rig.viewer.masterController.master != null
+                ? rig.viewer.masterController.master.GetBody() : null;
+        }
+
         private static void CheckBody()
         {
             CameraRigController rig = CameraRigController.readOnlyInstancesList.FirstOrDefault();

@@ -68,9 +68,7 @@ namespace Rampage
                 incMoveSpeed = (rampageCounter / 20) * 0.1f;
                 // Stats are recalculated so the new bonuses apply at once, when the camera rig's
                 // viewer has a body.
-                RoR2.CameraRigController rig = RoR2.CameraRigController.readOnlyInstancesList.FirstOrDefault();
-                if (rig != null && rig.viewer != null && rig.viewer.masterController != null &&
-                    rig.viewer.masterController.master != null && rig.viewer.masterController.master.GetBody() != null)
+                if (Rampage.ViewerBody() != null)
                 {
                     RoR2.CameraRigController.readOnlyInstancesList.First().viewer.masterController.master.GetBody()
                         .RecalculateStats();
@@ -115,9 +113,7 @@ namespace Rampage
                             oldTier = 0;
                             incDamage = 0f;
                             incMoveSpeed = 0f;
-                            RoR2.CameraRigController rig = RoR2.CameraRigController.readOnlyInstancesList.FirstOrDefault();
-                            if (rig != null && rig.viewer != null && rig.viewer.masterController != null &&
-                                rig.viewer.masterController.master != null && rig.viewer.masterController.master.GetBody() != null)
+                            if (Rampage.ViewerBody() != null)
                             {
                                 RoR2.CameraRigController.readOnlyInstancesList.First().viewer.masterController.master
                                     .GetBody().RecalculateStats();

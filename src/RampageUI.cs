@@ -35,9 +35,7 @@ namespace Rampage
         /// </summary>
         private void Update()
         {
-            CameraRigController rig = CameraRigController.readOnlyInstancesList.FirstOrDefault();
-            if (rig == null || rig.viewer == null || rig.viewer.masterController == null ||
-                rig.viewer.masterController.master == null || rig.viewer.masterController.master.GetBody() == null)
+            if (Rampage.ViewerBody() == null)
             {
                 Destroy(this);
                 return;
